@@ -294,8 +294,8 @@ namespace AlteRel.Dbox
             var frame = new byte[2 + 2 + 2 + dataLen]; // AA AA + total(2) + lenField(2) + data(dataLen)
 
             int idx = 0;
-            frame[idx++] = 0xAA;
-            frame[idx++] = 0xAA;
+            frame[idx++] = OldSyncFlag;
+            frame[idx++] = OldSyncFlag;
 
             // The sync bytes and the total go out unencrypted; only the length and data bytes pass
             // through the cipher.
