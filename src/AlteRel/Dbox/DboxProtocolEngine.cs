@@ -174,11 +174,8 @@ namespace AlteRel.Dbox
 
                 case DboxMode.V3_Encrypted:
                 case DboxMode.V3_Encrypted2:
-                    {
-                        byte o = cipher.DecryptByte(b);
-                        EmitByte(o);
-                        return;
-                    }
+                    EmitByte(cipher.DecryptByte(b));
+                    return;
 
                 // None and any other value pass bytes through unchanged.
                 default:
@@ -384,8 +381,7 @@ namespace AlteRel.Dbox
             // 4) 读 DATA
             if (old.DataCountRemaining > 0)
             {
-                byte dec = cipher.DecryptByte(unescaped);
-                old.StorePayload(dec);
+                old.StorePayload(cipher.DecryptByte(unescaped));
 
                 old.DataCountRemaining--;
                 old.TotalCountRemaining--;
@@ -393,8 +389,7 @@ namespace AlteRel.Dbox
                 // Each frame is emitted once its length is used up, whatever total was given.
                 if (old.DataCountRemaining == 0)
                 {
-                    var payload = old.GetPayloadCopy();
-                    EmitFrame(payload);
+                    EmitFrame(old.GetPayloadCopy());
 
                     // 对齐 Python：本帧完成后清理并 GetDBoxResponse 再次调用 GetMessage 进入下一帧
                     old.Reset();
