@@ -7,9 +7,10 @@ namespace AlteRel.Dbox
     {
         public static bool IsValidMode(byte val)
         {
-            return val switch
+            return (DboxMode)val switch
             {
-                0x06 or 0x16 or 0x26 or 0x36 or 0x46 or 0x56 => true,
+                DboxMode.NonEncrypted or DboxMode.Encrypted or DboxMode.Encrypted2 or
+                DboxMode.V3_NonEncrypted or DboxMode.V3_Encrypted or DboxMode.V3_Encrypted2 => true,
                 _ => false
             };
         }
