@@ -33,6 +33,12 @@ namespace AlteRel.Tests
             engine.PrimeMode(0x06);
 
             Assert.Equal(new byte[] { 0x01, 0x10, 0x30, 0x10, 0x46, 0x10, 0x31, 0xAA }, engine.BuildTxFrame(Payload));
+
+            // A seed made for an encrypted mode that was left before sending does not go out.
+            var switched = new DboxProtocolEngine();
+            switched.PrimeMode(0x16);
+            switched.PrimeMode(0x06);
+            Assert.Equal(engine.BuildTxFrame(Payload), switched.BuildTxFrame(Payload));
         }
 
         [Fact]
@@ -95,7 +101,7 @@ namespace AlteRel.Tests
         }
 
         [Fact]
-        public void FeedByte_OlderEncryptedGivesOneDecryptedFrameAfterTheSync()
+        public void FeedByte_OlderEncryptedGivesADecryptedFrameAfterEachSync()
         {
             var engine = new DboxProtocolEngine();
             engine.PrimeMode(0x16);
@@ -106,12 +112,15 @@ namespace AlteRel.Tests
             Assert.Equal(new byte[] { 0x00, 0x05 }.Concat(Payload), body[4..].Select(device.DecryptByte));
 
             var reply = new byte[] { 0x10, 0xFF, 0x00 };
+            // An empty frame (length 0) comes first; it must not take the next frame's sync.
+            var emptyLength = new byte[] { 0x00, 0x00 }.Select(device.EncryptByte).ToArray();
             var lengthAndData = new byte[] { 0x00, 0x03 }.Concat(reply).Select(device.EncryptByte);
             // A lone AA followed by another byte is not a sync.
-            var wire = new byte[] { 0xAA, 0x01, 0xAA, 0xAA, 0x00, 0x05 }.Concat(lengthAndData).ToArray();
+            var wire = new byte[] { 0xAA, 0x01, 0xAA, 0xAA, 0x00, 0x02 }.Concat(emptyLength)
+                .Concat(new byte[] { 0xAA, 0xAA, 0x00, 0x05 }).Concat(lengthAndData).ToArray();
             foreach (var b in DboxUtils.Escape(wire)) engine.FeedByte(b);
 
-            Assert.Equal(reply, Assert.Single(frames));
+            Assert.Equal(new[] { new byte[0], reply }, frames);
         }
 
         [Fact]

@@ -45,7 +45,7 @@ namespace AlteRel.Dbox
         private bool seedSent = false;
         /// <summary>
         /// Stays set after sending; seedSent alone stops a second send until the next encrypted
-        /// mode is chosen.
+        /// mode is chosen. Choosing a plain mode clears it.
         /// </summary>
         private byte[]? pendingSeed = null;
 
@@ -203,6 +203,11 @@ namespace AlteRel.Dbox
 
                 // 旧模式状态复位
                 old.Reset();
+            }
+            else
+            {
+                // A plain mode sends no seed, so one left from an earlier encrypted mode is dropped.
+                pendingSeed = null;
             }
         }
 
@@ -371,9 +376,14 @@ namespace AlteRel.Dbox
 
                 if (old.DataCountBytesRead == 2)
                 {
-                    // A decoded length of 0 leaves the frame open; later bytes go to the drain
-                    // step below until the total runs out.
+                    // A decoded length of 0 gives an empty frame at once; bytes the total still
+                    // counts go to the drain step below until it runs out.
                     old.AllocPayload();
+                    if (old.DataCountRemaining == 0)
+                    {
+                        EmitFrame(old.GetPayloadCopy());
+                        if (old.TotalCountRemaining <= 0) old.Reset();
+                    }
                 }
                 return;
             }
